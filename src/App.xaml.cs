@@ -1,0 +1,6 @@
+namespace FoxLauncherUpdater
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}

@@ -1,0 +1,279 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+
+namespace FoxLauncherUpdater
+{
+    public class ClientConnect
+    {
+        TcpClient client = null;
+        NetworkStream stream = null;
+
+        public int ThisFileCount = 0; public int FileCount = 0;
+        public float ProgressFileDownload { get { return (float)ThisFileCount / (float)FileCount * 100f; } }
+
+        public bool Connect = false; public bool Update = false; public bool UpdateAllFile = false;
+
+        private byte[] readingByte = null;
+        string PathLauncher = $"{Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)}\\FoxLauncher";
+        private int VersionLauncher
+        {
+            get
+            {
+                int version = 0;
+                if (!Directory.Exists(PathLauncher)) Directory.CreateDirectory(PathLauncher);
+
+                if (!File.Exists($"{PathLauncher}\\Version.txt"))
+                {
+                    using(FileStream fstream = File.Create($"{PathLauncher}\\Version.txt"))
+                    {
+                        using (StreamWriter streamWriter = new StreamWriter(fstream))
+                        {
+                            streamWriter.WriteLine("-1");
+                            version = -1;
+                        }
+                    }
+                }
+                else
+                {
+                    using(StreamReader streamReader = new StreamReader($"{PathLauncher}\\Version.txt", false))
+                    {
+                        version = int.Parse(streamReader.ReadLine());
+                    }
+                }
+
+                return version;
+            }
+            set
+            {
+                if (!Directory.Exists(PathLauncher)) Directory.CreateDirectory(PathLauncher);
+
+                if (!File.Exists($"{PathLauncher}\\Version.txt"))
+                {
+                    using (FileStream fstream = File.Create($"{PathLauncher}\\Version.txt"))
+                    {
+                        using (StreamWriter streamWriter = new StreamWriter(fstream))
+                        {
+                            streamWriter.WriteLine(value.ToString());
+                        }
+                    }
+                }
+                else
+                {
+                    File.WriteAllText($"{PathLauncher}\\Version.txt", value.ToString());
+                }
+            }
+        }
+
+        int ServerVersion = 0;
+
+        private string InsideLauncher(string path)
+        {
+            string basePath = Path.GetFullPath(PathLauncher).TrimEnd('\\');
+            string fullPath = Path.GetFullPath(path);
+
+            if (!string.Equals(fullPath.TrimEnd('\\'), basePath, StringComparison.OrdinalIgnoreCase) &&
+                !fullPath.StartsWith(basePath + "\\", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidDataException("Path is outside the launcher folder: " + path);
+            }
+
+            return fullPath;
+        }
+
+        public void ConnectToServer(string ip, int port)
+        {
+            if (client == null)
+            {
+                client = new TcpClient();
+            }
+
+            client.BeginConnect(ip, port, new AsyncCallback(ConnectCallBeck), null);
+        }
+        private void ConnectCallBeck(IAsyncResult ar)
+        {
+            try
+            {
+                client.EndConnect(ar);
+
+                stream = client.GetStream();
+                readingByte = new byte[client.ReceiveBufferSize];
+
+                SendMsg("0");
+
+                ConnectAccept();
+                Connect = true;
+
+                if (UpdateAllFile == true)
+                {
+                    DeleteFile(PathLauncher);
+                }
+
+            }
+            catch
+            {
+                CloseConnect();
+            }
+        }
+        internal static void DeleteFile(string path)
+        {
+            if (Directory.Exists(path))
+            {
+                if (Directory.GetFileSystemEntries(path).Length > 0)
+                {
+                    foreach (string xx in Directory.GetFileSystemEntries(path))
+                    {
+                        if (new FileInfo(xx).Attributes == FileAttributes.Directory)
+                        {
+                            DeleteFile(xx);
+                        }
+                        else
+                        {
+                            File.Delete(xx);
+                        }
+                    }
+                }
+                Directory.Delete(path);
+            }
+        }
+        private void CloseConnect()
+        {
+            if (client != null)
+            {
+                client.Close();
+                client = null;
+            }
+            if (stream != null)
+            {
+                stream.Close();
+                stream = null;
+            }
+            Connect = false;
+        }
+        private void SendMsg(string msg)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(msg);
+
+            stream.Write(data, 0, data.Length);
+            stream.Flush();
+        }
+        private string Read()
+        {
+            int bytes = stream.Read(readingByte, 0, readingByte.Length);
+
+            return Encoding.UTF8.GetString(readingByte, 0, bytes);
+        }
+        private void ConnectAccept()
+        {
+            ServerVersion = int.Parse(Read());
+
+            UpdateAllFile = ServerVersion == VersionLauncher ? false : true;
+        }
+        public async void DownloadOneFile()
+        {
+            SendMsg("0");
+
+            int bytes = await stream.ReadAsync(readingByte, 0, readingByte.Length);
+
+            string[] msg = Encoding.UTF8.GetString(readingByte, 0, bytes).Split(' ');
+
+            string name = msg[0];
+            int size = int.Parse(msg[1]);
+
+            string filePath = InsideLauncher($"{PathLauncher}\\" + name);
+
+            if (File.Exists(filePath))
+            {
+                File.Delete(filePath);
+            }
+
+            SendMsg("n");
+
+            int protes = 0;
+            int bytesSize = 0;
+
+            byte[] downBuffer = new byte[client.ReceiveBufferSize];
+            using (Stream strLocal = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+            {
+                while (protes < 100)
+                {
+                    bytesSize = await stream.ReadAsync(downBuffer, 0, downBuffer.Length);
+                    if (bytesSize == 0)
+                        break;
+
+                    strLocal.Write(downBuffer, 0, bytesSize);
+                    strLocal.Flush();
+                    protes = Convert.ToInt32(strLocal.Length * 100 / size);
+
+                    SendMsg("n");
+                }
+            }
+        }
+        public async void DownloadFile()
+        {
+            SendMsg("1");
+
+            int Count = int.Parse(Read());
+            FileCount = Count;
+
+            SendMsg("n");
+
+            for (int i = 0; i < Count; i++)
+            {
+                int infb = await stream.ReadAsync(readingByte, 0, readingByte.Length);
+
+                string[] info = Encoding.UTF8.GetString(readingByte, 0, infb).Split('`');
+
+                SendMsg("n");
+
+                string fileD = PathLauncher;
+
+                for (int v = 1; v<info[1].Split('\\').Length; v++)
+                {
+                    fileD += "\\" + info[1].Split('\\')[v];
+                }
+                fileD = InsideLauncher(fileD);
+                string filePath = InsideLauncher($"{fileD}\\" + info[0]);
+                if(fileD.Length > 0)
+                {
+                    if (!Directory.Exists(fileD))
+                    {
+                        Directory.CreateDirectory(fileD);
+                    }
+                }
+
+                if (File.Exists(fileD))
+                {
+                    File.Delete(fileD);
+                }
+
+                int count = int.Parse(info[2]);
+
+                float protes = 0;
+                int bytesSize = 0;
+
+                byte[] downBuffer = new byte[client.ReceiveBufferSize];
+                using (Stream strLocal = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+                {
+                    while (protes < 100)
+                    {
+                        bytesSize = await stream.ReadAsync(downBuffer, 0, downBuffer.Length);
+                        if (bytesSize == 0)
+                            break;
+
+                        strLocal.Write(downBuffer, 0, bytesSize);
+                        strLocal.Flush();
+
+                        protes = (float)strLocal.Length / (float)count * 100;
+
+                        SendMsg("n");
+                    }
+                }
+                ThisFileCount = i + 1;
+            }
+
+            VersionLauncher = ServerVersion;
+        }
+    }
+}
