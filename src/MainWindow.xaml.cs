@@ -9,7 +9,7 @@ namespace FoxLauncherUpdater
     public partial class MainWindow : Window
     {
         ClientConnect client = new ClientConnect();
-        string IpAddress = "203.0.113.10";
+        string IpAddress = Properties.Settings.Default.IpAddress;
 
         DispatcherTimer ts = new DispatcherTimer();
 

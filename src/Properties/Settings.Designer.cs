@@ -12,5 +12,14 @@ namespace FoxLauncherUpdater.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("203.0.113.10")]
+        public string IpAddress {
+            get {
+                return ((string)(this["IpAddress"]));
+            }
+        }
     }
 }
