@@ -74,7 +74,7 @@ namespace FoxLauncherUpdater
             string fullPath = Path.GetFullPath(path);
 
             if (!string.Equals(fullPath.TrimEnd('\\'), basePath, StringComparison.OrdinalIgnoreCase) &&
-                !fullPath.StartsWith(basePath + "\\", StringComparison.OrdinalIgnoreCase))
+                !fullPath.StartsWith(basePath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("Path is outside the launcher folder: " + path);
             }
