@@ -253,8 +253,8 @@ namespace FoxLauncherUpdater.Scripts
 
         private static bool IsInsideFolder(string baseDir, string path)
         {
-            string root = Path.GetFullPath(baseDir).TrimEnd('\\', '/') + "\\";
-            string full = Path.GetFullPath(path).TrimEnd('\\', '/') + "\\";
+            string root = Path.GetFullPath(baseDir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(path).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
