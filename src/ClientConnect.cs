@@ -87,9 +87,9 @@ namespace FoxLauncherUpdater
             if (client == null)
             {
                 client = new TcpClient();
-            }
 
-            client.BeginConnect(ip, port, new AsyncCallback(ConnectCallBeck), null);
+                client.BeginConnect(ip, port, new AsyncCallback(ConnectCallBeck), null);
+            }
         }
         private void ConnectCallBeck(IAsyncResult ar)
         {
@@ -103,12 +103,12 @@ namespace FoxLauncherUpdater
                 SendMsg("0");
 
                 ConnectAccept();
-                Connect = true;
 
                 if (UpdateAllFile == true)
                 {
                     DeleteFile(PathLauncher);
                 }
+                Connect = true;
 
             }
             catch
@@ -124,7 +124,7 @@ namespace FoxLauncherUpdater
                 {
                     foreach (string xx in Directory.GetFileSystemEntries(path))
                     {
-                        if (new FileInfo(xx).Attributes == FileAttributes.Directory)
+                        if (new FileInfo(xx).Attributes.HasFlag(FileAttributes.Directory))
                         {
                             DeleteFile(xx);
                         }
@@ -172,85 +172,27 @@ namespace FoxLauncherUpdater
         }
         public async void DownloadOneFile()
         {
-            SendMsg("0");
-
-            int bytes = await stream.ReadAsync(readingByte, 0, readingByte.Length);
-
-            string[] msg = Encoding.UTF8.GetString(readingByte, 0, bytes).Split(' ');
-
-            string name = msg[0];
-            int size = int.Parse(msg[1]);
-
-            string filePath = InsideLauncher($"{PathLauncher}\\" + name);
-
-            if (File.Exists(filePath))
+            try
             {
-                File.Delete(filePath);
-            }
+                SendMsg("0");
 
-            SendMsg("n");
+                int bytes = await stream.ReadAsync(readingByte, 0, readingByte.Length);
 
-            int protes = 0;
-            int bytesSize = 0;
+                string[] msg = Encoding.UTF8.GetString(readingByte, 0, bytes).Split(' ');
 
-            byte[] downBuffer = new byte[client.ReceiveBufferSize];
-            using (Stream strLocal = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
-            {
-                while (protes < 100)
+                string name = msg[0];
+                int size = int.Parse(msg[1]);
+
+                string filePath = InsideLauncher($"{PathLauncher}\\" + name);
+
+                if (File.Exists(filePath))
                 {
-                    bytesSize = await stream.ReadAsync(downBuffer, 0, downBuffer.Length);
-                    if (bytesSize == 0)
-                        break;
-
-                    strLocal.Write(downBuffer, 0, bytesSize);
-                    strLocal.Flush();
-                    protes = Convert.ToInt32(strLocal.Length * 100 / size);
-
-                    SendMsg("n");
+                    File.Delete(filePath);
                 }
-            }
-        }
-        public async void DownloadFile()
-        {
-            SendMsg("1");
-
-            int Count = int.Parse(Read());
-            FileCount = Count;
-
-            SendMsg("n");
-
-            for (int i = 0; i < Count; i++)
-            {
-                int infb = await stream.ReadAsync(readingByte, 0, readingByte.Length);
-
-                string[] info = Encoding.UTF8.GetString(readingByte, 0, infb).Split('`');
 
                 SendMsg("n");
 
-                string fileD = PathLauncher;
-
-                for (int v = 1; v<info[1].Split('\\').Length; v++)
-                {
-                    fileD += "\\" + info[1].Split('\\')[v];
-                }
-                fileD = InsideLauncher(fileD);
-                string filePath = InsideLauncher($"{fileD}\\" + info[0]);
-                if(fileD.Length > 0)
-                {
-                    if (!Directory.Exists(fileD))
-                    {
-                        Directory.CreateDirectory(fileD);
-                    }
-                }
-
-                if (File.Exists(fileD))
-                {
-                    File.Delete(fileD);
-                }
-
-                int count = int.Parse(info[2]);
-
-                float protes = 0;
+                int protes = 0;
                 int bytesSize = 0;
 
                 byte[] downBuffer = new byte[client.ReceiveBufferSize];
@@ -264,16 +206,88 @@ namespace FoxLauncherUpdater
 
                         strLocal.Write(downBuffer, 0, bytesSize);
                         strLocal.Flush();
-
-                        protes = (float)strLocal.Length / (float)count * 100;
+                        protes = Convert.ToInt32(strLocal.Length * 100 / size);
 
                         SendMsg("n");
                     }
                 }
-                ThisFileCount = i + 1;
             }
+            catch
+            {
+                CloseConnect();
+            }
+        }
+        public async void DownloadFile()
+        {
+            try
+            {
+                SendMsg("1");
 
-            VersionLauncher = ServerVersion;
+                int Count = int.Parse(Read());
+                FileCount = Count;
+
+                SendMsg("n");
+
+                for (int i = 0; i < Count; i++)
+                {
+                    int infb = await stream.ReadAsync(readingByte, 0, readingByte.Length);
+
+                    string[] info = Encoding.UTF8.GetString(readingByte, 0, infb).Split('`');
+
+                    SendMsg("n");
+
+                    string fileD = PathLauncher;
+
+                    for (int v = 1; v<info[1].Split('\\').Length; v++)
+                    {
+                        fileD += "\\" + info[1].Split('\\')[v];
+                    }
+                    fileD = InsideLauncher(fileD);
+                    string filePath = InsideLauncher($"{fileD}\\" + info[0]);
+                    if(fileD.Length > 0)
+                    {
+                        if (!Directory.Exists(fileD))
+                        {
+                            Directory.CreateDirectory(fileD);
+                        }
+                    }
+
+                    if (File.Exists(fileD))
+                    {
+                        File.Delete(fileD);
+                    }
+
+                    int count = int.Parse(info[2]);
+
+                    float protes = 0;
+                    int bytesSize = 0;
+
+                    byte[] downBuffer = new byte[client.ReceiveBufferSize];
+                    using (Stream strLocal = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+                    {
+                        while (protes < 100)
+                        {
+                            bytesSize = await stream.ReadAsync(downBuffer, 0, downBuffer.Length);
+                            if (bytesSize == 0)
+                                break;
+
+                            strLocal.Write(downBuffer, 0, bytesSize);
+                            strLocal.Flush();
+
+                            protes = strLocal.Length * 100 / count;
+
+                            SendMsg("n");
+                        }
+                    }
+                    ThisFileCount = i + 1;
+                }
+
+                VersionLauncher = ServerVersion;
+            }
+            catch
+            {
+                CloseConnect();
+            }
         }
     }
 }

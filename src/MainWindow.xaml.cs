@@ -85,6 +85,13 @@ namespace FoxLauncherUpdater
                         break;
                     }
                 case 4:
+                    if (!client.Connect)
+                    {
+                        ErrorPanel.Visibility = Visibility.Visible;
+
+                        Status = -1;
+                        break;
+                    }
                     ProgressDownload.Value = client.ProgressFileDownload;
                     if (client.ProgressFileDownload == 100)
                     {

@@ -88,6 +88,8 @@ namespace FoxLauncherUpdater.Tests
         public void NewVersionWipesFolderAndInstallsEveryFile()
         {
             string served = Served();
+            // Over 16 MiB, where a float of the size no longer tells the last byte.
+            File.WriteAllBytes(Path.Combine(served, "lib", "Big.dat"), new byte[16777217]);
             Directory.CreateDirectory(Launcher);
             File.WriteAllText(Path.Combine(Launcher, "stale.txt"), "old");
 
@@ -141,7 +143,8 @@ namespace FoxLauncherUpdater.Tests
             client.ConnectToServer("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
             WaitFor(() => client.Connect && !Directory.Exists(Launcher));
 
-            Assert.IsType<InvalidDataException>(RunDownload(client.DownloadFile));
+            Assert.Null(RunDownload(client.DownloadFile));
+            Assert.False(client.Connect);
             Assert.False(File.Exists(Path.Combine(Root, "evil.txt")));
         }
     }
