@@ -4,6 +4,7 @@
 //   mono FoxLauncherStub.exe update FOLDER VERSION [PORT] [FILE]   (port 7, file FoxLauncher.exe by default)
 //   mono FoxLauncherStub.exe game FOLDER PORT
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -113,7 +114,7 @@ namespace FoxLauncherUpdater.Stubs
             string[] files = Directory.GetFiles(Folder, "*", SearchOption.AllDirectories);
             double size = files.Sum(file => new FileInfo(file).Length) / 1073741824.0;
 
-            Send(stream, $"{files.Length + 1}:{size:R}");
+            Send(stream, $"{files.Length + 1}:{size.ToString("R", CultureInfo.InvariantCulture)}");
             Read(stream);
 
             for (int i = 0; i < files.Length; i++)

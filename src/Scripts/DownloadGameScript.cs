@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
@@ -53,6 +54,7 @@ namespace FoxLauncherUpdater.Scripts
         }
 
         public bool DownloadGameBool { get; set; } = false;
+        public bool DownloadGameError { get; set; } = false;
 
         public DownloadGameScript(string ip, int port)
         {
@@ -90,22 +92,22 @@ namespace FoxLauncherUpdater.Scripts
 
         void Download(IAsyncResult ar)
         {
-            client.EndConnect(ar);
-            stream = client.GetStream();
-
-            ClearTemp(PathLauncher);
-
-            string[] message = Read().Split(':');
-            Send("N");
-
-            CountFile = int.Parse(message[0]);
-            TotalSize = float.Parse(message[1]) * 1024 * 1024 * 1024;
-
-            string path = PathLauncher;
-            if (!Directory.Exists(path)) Directory.CreateDirectory(path);
-
             try
             {
+                client.EndConnect(ar);
+                stream = client.GetStream();
+
+                ClearTemp(PathLauncher);
+
+                string[] message = Read().Split(':');
+                Send("N");
+
+                CountFile = int.Parse(message[0]);
+                TotalSize = float.Parse(message[1], CultureInfo.InvariantCulture) * 1024 * 1024 * 1024;
+
+                string path = PathLauncher;
+                if (!Directory.Exists(path)) Directory.CreateDirectory(path);
+
                 DownloadGameBool = true;
 
                 int lastLengthName = 0;
@@ -176,7 +178,7 @@ namespace FoxLauncherUpdater.Scripts
                                 int clearsize = 0;
                                 if (fw.Length + bytes > totalSizeFile)
                                 {
-                                    clearsize = Convert.ToInt32(fw.Length + (float)bytes - totalSizeFile);
+                                    clearsize = Convert.ToInt32(fw.Length + bytes - totalSizeFile);
                                 }
 
                                 if (bytes <= lastLengthName || bytes < 200)
@@ -229,7 +231,10 @@ namespace FoxLauncherUpdater.Scripts
                     ThisFile = GetThisFile(info);
                 }
             }
-            catch { }
+            catch
+            {
+                DownloadGameError = true;
+            }
 
             Stop();
             ClearTemp(TempDirectory);
