@@ -11,7 +11,7 @@ namespace FoxLauncherUpdater
         NetworkStream stream = null;
 
         public int ThisFileCount = 0; public int FileCount = 0;
-        public float ProgressFileDownload { get { return (float)ThisFileCount / (float)FileCount * 100f; } }
+        public float ProgressFileDownload { get { return (float)ThisFileCount / FileCount * 100f; } }
 
         public bool Connect = false; public bool Update = false; public bool UpdateAllFile = false;
 
@@ -88,10 +88,10 @@ namespace FoxLauncherUpdater
             {
                 client = new TcpClient();
 
-                client.BeginConnect(ip, port, new AsyncCallback(ConnectCallBeck), null);
+                client.BeginConnect(ip, port, new AsyncCallback(ConnectCallBack), null);
             }
         }
-        private void ConnectCallBeck(IAsyncResult ar)
+        private void ConnectCallBack(IAsyncResult ar)
         {
             try
             {
@@ -104,9 +104,9 @@ namespace FoxLauncherUpdater
 
                 ConnectAccept();
 
-                if (UpdateAllFile == true)
+                if (UpdateAllFile)
                 {
-                    DeleteFile(PathLauncher);
+                    DeleteDirectory(PathLauncher);
                 }
                 Connect = true;
 
@@ -116,21 +116,21 @@ namespace FoxLauncherUpdater
                 CloseConnect();
             }
         }
-        internal static void DeleteFile(string path)
+        internal static void DeleteDirectory(string path)
         {
             if (Directory.Exists(path))
             {
                 if (Directory.GetFileSystemEntries(path).Length > 0)
                 {
-                    foreach (string xx in Directory.GetFileSystemEntries(path))
+                    foreach (string entry in Directory.GetFileSystemEntries(path))
                     {
-                        if (new FileInfo(xx).Attributes.HasFlag(FileAttributes.Directory))
+                        if (new FileInfo(entry).Attributes.HasFlag(FileAttributes.Directory))
                         {
-                            DeleteFile(xx);
+                            DeleteDirectory(entry);
                         }
                         else
                         {
-                            File.Delete(xx);
+                            File.Delete(entry);
                         }
                     }
                 }
@@ -168,7 +168,7 @@ namespace FoxLauncherUpdater
         {
             ServerVersion = int.Parse(Read());
 
-            UpdateAllFile = ServerVersion == VersionLauncher ? false : true;
+            UpdateAllFile = ServerVersion != VersionLauncher;
         }
         public async void DownloadOneFile()
         {
@@ -192,13 +192,13 @@ namespace FoxLauncherUpdater
 
                 SendMsg("n");
 
-                int protes = 0;
+                int progress = 0;
                 int bytesSize = 0;
 
                 byte[] downBuffer = new byte[client.ReceiveBufferSize];
                 using (Stream strLocal = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                 {
-                    while (protes < 100)
+                    while (progress < 100)
                     {
                         bytesSize = await stream.ReadAsync(downBuffer, 0, downBuffer.Length);
                         if (bytesSize == 0)
@@ -206,7 +206,7 @@ namespace FoxLauncherUpdater
 
                         strLocal.Write(downBuffer, 0, bytesSize);
                         strLocal.Flush();
-                        protes = Convert.ToInt32(strLocal.Length * 100 / size);
+                        progress = Convert.ToInt32(strLocal.Length * 100 / size);
 
                         SendMsg("n");
                     }
@@ -223,49 +223,48 @@ namespace FoxLauncherUpdater
             {
                 SendMsg("1");
 
-                int Count = int.Parse(Read());
-                FileCount = Count;
+                FileCount = int.Parse(Read());
 
                 SendMsg("n");
 
-                for (int i = 0; i < Count; i++)
+                for (int i = 0; i < FileCount; i++)
                 {
-                    int infb = await stream.ReadAsync(readingByte, 0, readingByte.Length);
+                    int infoBytes = await stream.ReadAsync(readingByte, 0, readingByte.Length);
 
-                    string[] info = Encoding.UTF8.GetString(readingByte, 0, infb).Split('`');
+                    string[] info = Encoding.UTF8.GetString(readingByte, 0, infoBytes).Split('`');
 
                     SendMsg("n");
 
-                    string fileD = PathLauncher;
+                    string fileDirectory = PathLauncher;
 
                     for (int v = 1; v<info[1].Split('\\').Length; v++)
                     {
-                        fileD += "\\" + info[1].Split('\\')[v];
+                        fileDirectory += "\\" + info[1].Split('\\')[v];
                     }
-                    fileD = InsideLauncher(fileD);
-                    string filePath = InsideLauncher($"{fileD}\\" + info[0]);
-                    if(fileD.Length > 0)
+                    fileDirectory = InsideLauncher(fileDirectory);
+                    string filePath = InsideLauncher($"{fileDirectory}\\" + info[0]);
+                    if(fileDirectory.Length > 0)
                     {
-                        if (!Directory.Exists(fileD))
+                        if (!Directory.Exists(fileDirectory))
                         {
-                            Directory.CreateDirectory(fileD);
+                            Directory.CreateDirectory(fileDirectory);
                         }
                     }
 
-                    if (File.Exists(fileD))
+                    if (File.Exists(fileDirectory))
                     {
-                        File.Delete(fileD);
+                        File.Delete(fileDirectory);
                     }
 
-                    int count = int.Parse(info[2]);
+                    int size = int.Parse(info[2]);
 
-                    float protes = 0;
+                    float progress = 0;
                     int bytesSize = 0;
 
                     byte[] downBuffer = new byte[client.ReceiveBufferSize];
                     using (Stream strLocal = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                     {
-                        while (protes < 100)
+                        while (progress < 100)
                         {
                             bytesSize = await stream.ReadAsync(downBuffer, 0, downBuffer.Length);
                             if (bytesSize == 0)
@@ -274,7 +273,7 @@ namespace FoxLauncherUpdater
                             strLocal.Write(downBuffer, 0, bytesSize);
                             strLocal.Flush();
 
-                            protes = strLocal.Length * 100 / count;
+                            progress = strLocal.Length * 100 / size;
 
                             SendMsg("n");
                         }

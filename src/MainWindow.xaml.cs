@@ -11,16 +11,16 @@ namespace FoxLauncherUpdater
         ClientConnect client = new ClientConnect();
         string IpAddress = Properties.Settings.Default.IpAddress;
 
-        DispatcherTimer ts = new DispatcherTimer();
+        DispatcherTimer updateTimer = new DispatcherTimer();
 
         int Status = 0, Timer = 0, LastTimer = 0;
         public MainWindow()
         {
             InitializeComponent();
 
-            ts.Interval = TimeSpan.FromSeconds(1);
-            ts.Tick += UpdateLauncher;
-            ts.Start();
+            updateTimer.Interval = TimeSpan.FromSeconds(1);
+            updateTimer.Tick += UpdateLauncher;
+            updateTimer.Start();
         }
         private void UpdateLauncher(object sender, EventArgs e)
         {
@@ -51,7 +51,7 @@ namespace FoxLauncherUpdater
                         break;
                     }
                 case 2:
-                    if (client.UpdateAllFile == true)
+                    if (client.UpdateAllFile)
                     {
                         this.InfoText.Content = "Установка лаунчера";
 
@@ -59,7 +59,7 @@ namespace FoxLauncherUpdater
                         Status++;
                         break;
                     }
-                    else if (client.Update == true)
+                    else if (client.Update)
                     {
                         this.InfoText.Content = "Мы всё обновим";
 

@@ -73,13 +73,13 @@ namespace FoxLauncherUpdater.Tests
         }
 
         [Fact]
-        public void DeleteFileRemovesNestedFolder()
+        public void DeleteDirectoryRemovesNestedFolder()
         {
             Directory.CreateDirectory(Path.Combine(Launcher, "a", "b"));
             File.WriteAllText(Path.Combine(Launcher, "top.txt"), "1");
             File.WriteAllText(Path.Combine(Launcher, "a", "b", "deep.txt"), "2");
 
-            ClientConnect.DeleteFile(Launcher);
+            ClientConnect.DeleteDirectory(Launcher);
 
             Assert.False(Directory.Exists(Launcher));
         }
