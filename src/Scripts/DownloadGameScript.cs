@@ -35,9 +35,9 @@ namespace FoxLauncherUpdater.Scripts
                 if (TotalSize == 0 || ThisSize == 0) return 0;
                 if (ThisSize > TotalSize)  return 100;
                 
-                float procent = (ThisSize / TotalSize) * 100;
-                if (procent > 100) procent = 100;
-                return procent;
+                float percent = (ThisSize / TotalSize) * 100;
+                if (percent > 100) percent = 100;
+                return percent;
             }
         }
 
@@ -47,9 +47,9 @@ namespace FoxLauncherUpdater.Scripts
             {
                 if (ThisFile == 0 || CountFile == 0) return 0;
 
-                float procent = (ThisFile / (CountFile - 1)) * 100;
-                if (procent > 100) procent = 100;
-                return procent;
+                float percent = (ThisFile / (CountFile - 1)) * 100;
+                if (percent > 100) percent = 100;
+                return percent;
             }
         }
 
@@ -97,7 +97,7 @@ namespace FoxLauncherUpdater.Scripts
                 client.EndConnect(ar);
                 stream = client.GetStream();
 
-                ClearTemp(PathLauncher);
+                DeleteDirectory(PathLauncher);
 
                 string[] message = Read().Split(':');
                 Send("N");
@@ -162,7 +162,7 @@ namespace FoxLauncherUpdater.Scripts
                     #endregion
                     string[] info2 = null;
 
-                    bool diconnectError = false;
+                    bool disconnectError = false;
                     do
                     {
                         if (File.Exists(currentpath)) File.Delete(currentpath);
@@ -194,19 +194,19 @@ namespace FoxLauncherUpdater.Scripts
                                             if (GetNameFile(info) == GetNameFile(info2))
                                             {
                                                 Send(GetNameFile(info2));
-                                                diconnectError = true;
+                                                disconnectError = true;
                                                 break;
                                             }
                                             else
                                             {
-                                                diconnectError = false;
+                                                disconnectError = false;
                                                 break;
                                             }
                                         }
                                         catch { }
                                     }
                                 }
-                                else diconnectError = false;
+                                else disconnectError = false;
 
                                 if (bytes - clearsize > 0)
                                 {
@@ -220,13 +220,13 @@ namespace FoxLauncherUpdater.Scripts
                                 }
                             }
 
-                            if (!diconnectError)
+                            if (!disconnectError)
                             {
                                 lastLengthName = GetNameFile(info).Length;
                             }
                         }
                     }
-                    while (diconnectError);
+                    while (disconnectError);
 
                     ThisFile = GetThisFile(info);
                 }
@@ -237,20 +237,20 @@ namespace FoxLauncherUpdater.Scripts
             }
 
             Stop();
-            ClearTemp(TempDirectory);
+            DeleteDirectory(TempDirectory);
 
             DownloadGameBool = false;
             #region Void
 
-            string GetNameFile(string[] n)
+            string GetNameFile(string[] header)
             {
-                if (n.Length == 4) return n[n.Length - 4];
-                return n[n.Length - 4].Remove(0, n[n.Length - 1].Length);
+                if (header.Length == 4) return header[header.Length - 4];
+                return header[header.Length - 4].Remove(0, header[header.Length - 1].Length);
             }
 
-            int GetThisFile(string[] u)
+            int GetThisFile(string[] header)
             {
-                return int.Parse(u[u.Length - 1]);
+                return int.Parse(header[header.Length - 1]);
             }
 
             #endregion
@@ -263,7 +263,7 @@ namespace FoxLauncherUpdater.Scripts
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
-        private void ClearTemp(string path)
+        private void DeleteDirectory(string path)
         {
             if (!Directory.Exists(path)) return;
 
@@ -273,7 +273,7 @@ namespace FoxLauncherUpdater.Scripts
                 {
                     if ((new FileInfo(item)).Attributes.HasFlag(FileAttributes.Directory))
                     {
-                        ClearTemp(item);
+                        DeleteDirectory(item);
                     }
                     else
                     {
@@ -292,7 +292,7 @@ namespace FoxLauncherUpdater.Scripts
             stream.Flush();
         }
 
-        string Read(bool MB = false)
+        string Read()
         {
             byte[] buffer = new byte[client.ReceiveBufferSize];
             int bytes = stream.Read(buffer, 0, buffer.Length);
